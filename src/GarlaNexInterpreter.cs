@@ -904,9 +904,9 @@ using System.Windows.Forms;
             message = message + "*" + GetChecksum(message);
             //メッセージ送信
             SendMessage(comport, message);
-            if (romFlashEraseSended != null)
+            if (romFlashEraseAllSended != null)
             {
-                romFlashEraseSended(message);
+                romFlashEraseAllSended(message);
             }
             return true;
         }

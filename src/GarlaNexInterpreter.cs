@@ -522,7 +522,11 @@ using System.Windows.Forms;
                                     {
                                         Console.Write(this.lastBinary[i] + ",");
                                     }
-                                    break;
+                                    //再送上限:残りを捨ててフラグ2で終了
+                                    this.isRetry = false;
+                                    this.retryCount = 0;
+                                    this.r_queue.Clear();
+                                    this.b_queue.Clear();
                                 }
                                 if (writeBinaryAckReached != null)
                                 {
@@ -531,7 +535,7 @@ using System.Windows.Forms;
                                 break;
 
                         }
-                        break;
+                        return true;
                     //ARC4アルゴリズム使用への移行指示
                     case "819":
                         if (switchArc4ModeAckReached != null)
@@ -992,7 +996,7 @@ using System.Windows.Forms;
                 if (dcnt == 0)
                 {
                     this.SendMessage(comport, message);
-                    if (this.write_num == 1)
+                    if (data.Length <= block_size)
                     {
                         writedProgressReached(100);
                     }
@@ -1067,7 +1071,7 @@ using System.Windows.Forms;
                 if (dcnt == 0)
                 {
                     this.SendMessage(comport, message);
-                    if (this.write_num == 1)
+                    if (data.Length <= block_size)
                     {
                         writedProgressReached(100);
                     }
@@ -1125,6 +1129,7 @@ using System.Windows.Forms;
             else
             {
                 writeHeaderAckReached -= new SNP_WriteHeaderAckReachedEventHandler(DoSendReservedBinaryData);
+                writeBinaryAckReached -= new SNP_WriteBinaryAckReachedEventHandler(DoSendReserveedBinaryHeader);
                 if (flag == 3)
                 {
                     switch (this.write_mode)
@@ -1197,7 +1202,7 @@ using System.Windows.Forms;
                 this.b_queue.Enqueue(bin.Clone());
                 if (dcnt == 0)
                 {
-                    if (this.write_num == 1)
+                    if (data.Length <= block_size)
                     {
                         writedProgressReached(100);
                     }
@@ -1216,7 +1221,8 @@ using System.Windows.Forms;
         //GarlaNex SNPメッセージ送信メゾット(エンキューされたメッセージを送信)
         public void DoSendReservedMessage(int flag)
         {
-            if (r_queue.Count > 0)
+            //書き込みエラー(フラグ3以外)なら残りを送らず終了
+            if (r_queue.Count > 0 && flag == 3)
             {
                 if (this.fwVersion.CompareTo("300") >= 0)
                 {
@@ -1241,6 +1247,7 @@ using System.Windows.Forms;
             else
             {
                 writeAckReached -= new SNP_WriteAckReachedEventHandler(DoSendReservedMessage);
+                this.r_queue.Clear();
                 if (flag == 3)
                 {
                     switch (this.write_mode)
@@ -1300,7 +1307,7 @@ using System.Windows.Forms;
             }
             else
             {
-                writeAckReached -= new SNP_WriteAckReachedEventHandler(DoSendReservedBinaryData);
+                writeHeaderAckReached -= new SNP_WriteHeaderAckReachedEventHandler(DoSendReservedBinaryData);
                 if (flag == 3)
                 {
                     switch (this.write_mode)

@@ -148,6 +148,26 @@ public class SendTests : IDisposable
     }
 
     [Fact]
+    public void CourseUploadStopsOnErrorAck()
+    {
+        int written = 0;
+        nx.SNP_WriteDataWrited += f => written = f;
+        nx.SendSNP_QueCourseData(pc, 7);
+        Read();
+        nx.SendSNP_WriteData(pc, Data(300));
+        Read();
+        nx.Parse(Sentence("$PMSJ001,815,,,2"));
+        Thread.Sleep(300);
+        Assert.Equal(0, device.BytesToRead);
+        Assert.Equal(2, written);
+        //次の書き込みに前回の残りが混ざらない
+        nx.SendSNP_WriteData(pc, Data(20));
+        Read();
+        nx.Parse(Sentence("$PMSJ001,815,,,3"));
+        Assert.Equal(Sentence("$PMSJ001,801,,,3"), Read());
+    }
+
+    [Fact]
     public void FlashAfterBlockEraseEndsWithFlashEnd()
     {
         nx.SendSNP_EnterFlashMode(pc);
@@ -204,5 +224,32 @@ public class SendTests : IDisposable
         Assert.Equal(last, ReadBytes(50));
         nx.Parse(Sentence("$PMSJ001,818,,,3"));
         Assert.Equal(Sentence("$PMSJ817,0"), Read());
+    }
+
+    [Fact]
+    public void BinaryUploadEndsAfterTenResendsAndNextStartsClean()
+    {
+        int written = 0;
+        nx.SNP_WriteDataWrited += f => written = f;
+        nx.SendSNP_SwitchBypassMode(pc);
+        Read();
+        nx.SendSNP_WriteDataBinary(pc, Data(300));
+        for (int i = 0; i <= 10; i++)
+        {
+            Read();
+            nx.Parse(Sentence("$PMSJ001,818,,,1"));
+            ReadBytes(250);
+            nx.Parse(Sentence("$PMSJ001,818,,,2"));
+        }
+        Assert.Equal(2, written);
+        byte[] data = Data(20);
+        nx.SendSNP_WriteDataBinary(pc, data);
+        Assert.Equal(Sentence("$PMSJ818,0,20," + nx.HLX_CRC32(0xFFFFFFFF, 20, data).ToString("X8")), Read());
+        nx.Parse(Sentence("$PMSJ001,818,,,1"));
+        Assert.Equal(data, ReadBytes(20));
+        nx.Parse(Sentence("$PMSJ001,818,,,3"));
+        Assert.Equal(Sentence("$PMSJ817,0"), Read());
+        Thread.Sleep(300);
+        Assert.Equal(0, device.BytesToRead);
     }
 }

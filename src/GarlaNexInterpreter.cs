@@ -970,7 +970,7 @@ using System.Windows.Forms;
             String message;
             //繰り返し枠
             writeAckReached += new SNP_WriteAckReachedEventHandler(DoSendReservedMessage);
-            //キューのデータをExcuteReservedMessageに送るため変数でポートを保持
+            //キューのデータをDoSendReservedMessageに送るため変数でポートを保持
             r_comport = comport;
             int sendcnt = 0;
             //ブロック毎にデータを転送
@@ -1031,7 +1031,7 @@ using System.Windows.Forms;
 
             //繰り返し枠
             writeAckReached += new SNP_WriteAckReachedEventHandler(DoSendReservedMessage);
-            //キューのデータをExcuteReservedMessageに送るため変数でポートを保持
+            //キューのデータをDoSendReservedMessageに送るため変数でポートを保持
             r_comport = comport;
 
             int sendcnt = 0;
@@ -1098,7 +1098,7 @@ using System.Windows.Forms;
             return true;
         }
         //GarlaNex SNP 書き込みデータ バイナリヘッダーの送信
-        public void DoSendReserveedBinaryHeader(int flag)
+        public void DoSendReservedBinaryHeader(int flag)
         {
             if (this.isRetry == true)
             {
@@ -1129,7 +1129,7 @@ using System.Windows.Forms;
             else
             {
                 writeHeaderAckReached -= new SNP_WriteHeaderAckReachedEventHandler(DoSendReservedBinaryData);
-                writeBinaryAckReached -= new SNP_WriteBinaryAckReachedEventHandler(DoSendReserveedBinaryHeader);
+                writeBinaryAckReached -= new SNP_WriteBinaryAckReachedEventHandler(DoSendReservedBinaryHeader);
                 if (flag == 3)
                 {
                     switch (this.write_mode)
@@ -1170,8 +1170,8 @@ using System.Windows.Forms;
             String message;
             //繰り返し枠
             writeHeaderAckReached += new SNP_WriteHeaderAckReachedEventHandler(DoSendReservedBinaryData);
-            writeBinaryAckReached += new SNP_WriteBinaryAckReachedEventHandler(DoSendReserveedBinaryHeader);
-            //キューのデータをExcuteReservedMessageに送るため変数でポートを保持
+            writeBinaryAckReached += new SNP_WriteBinaryAckReachedEventHandler(DoSendReservedBinaryHeader);
+            //キューのデータをDoSendReservedBinaryHeaderに送るため変数でポートを保持
             r_comport = comport;
 
             int sendcnt = 0;
@@ -1215,7 +1215,7 @@ using System.Windows.Forms;
                 dcnt = dcnt + block_size;
             }
             this.write_num = b_queue.Count;
-            this.DoSendReserveedBinaryHeader(3);
+            this.DoSendReservedBinaryHeader(3);
             return true;
         }
         //GarlaNex SNPメッセージ送信メゾット(エンキューされたメッセージを送信)

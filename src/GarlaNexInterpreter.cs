@@ -590,7 +590,6 @@ using System.Windows.Forms;
         //GarlaNex SNP NMEA-0183受信及びチェックサム値検出、応答電文作成要求解析処理
         public bool ParseSNP_NMEA_CheckCode(String sentence)
         {
-            String[] words = this.GetWords(sentence);
             if (nmeaCheckCodeReveived != null)
             {
                 nmeaCheckCodeReveived();
@@ -871,7 +870,6 @@ using System.Windows.Forms;
         {
             //メッセージ作成
             String message = "$PMSJ802";
-            message = message;
             write_mode = 802;
             message = message + "*" + GetChecksum(message);
             //メッセージ送信
@@ -903,7 +901,6 @@ using System.Windows.Forms;
         {
             //メッセージ作成
             String message = "$PMSJ812";
-            message = message;
             write_mode = 812;
             message = message + "*" + GetChecksum(message);
             //メッセージ送信
@@ -951,7 +948,6 @@ using System.Windows.Forms;
         {
             //メッセージ作成
             String message = "$PMSJ819,8,594F55525F4B4559";
-            message = message;
             write_mode = 819;
             message = message + "*" + GetChecksum(message);
             //メッセージ送信
@@ -1027,7 +1023,6 @@ using System.Windows.Forms;
             //メッセージ作成
             String command = "$PMSJ815";
             String message;
-            String sds;
 
             //繰り返し枠
             writeAckReached += new SNP_WriteAckReachedEventHandler(DoSendReservedMessage);
@@ -1048,17 +1043,14 @@ using System.Windows.Forms;
                 n = (data.Length - dcnt) > block_size ? block_size : (data.Length - dcnt);
                 //書き込み先データアドレス
                 message = command + "," + String.Format("{0,6:X6}", dcnt);
-                sds = "$PMSJ815" + "," + String.Format("{0,6:X6}", dcnt);
                 //書き込みサイズ
                 message = message + "," + String.Format("{0,0:X}", n);
-                sds = sds + "," + String.Format("{0,0:X}", n);
                 //データブロック
                 message = message + ",";
                 i = 0;
                 for (sendcnt = dcnt; sendcnt < dcnt + block_size && sendcnt < data.Length; sendcnt++)
                 {
                     cdata[i++] = data[sendcnt]; //暗号化用
-                    sds = sds + String.Format("{0,2:X2}", data[sendcnt]);
                 }
                 //暗号化
                 RC4_Crypt(ref cdata, Encoding.UTF8.GetBytes("YOUR_KEY"));
@@ -1368,7 +1360,6 @@ using System.Windows.Forms;
             {
                 message = "$PMSJ807";
             }
-            message = message;
             message = message + "*" + GetChecksum(message);
             //メッセージ送信
             SendMessage(comport, message);

@@ -1108,14 +1108,14 @@ using System.Windows.Forms;
                 }
                 String sentence = (String)r_queue.Dequeue();
                 this.SendMessage(r_comport, sentence);
-                double p = (write_num - this.r_queue.Count) * 100 / write_num;
+                int p = (write_num - this.r_queue.Count) * 100 / write_num;
                 if (writeHeaderSended != null)
                 {
                     this.writeHeaderSended("binary header");
                 }
                 if (writedProgressReached != null)
                 {
-                    this.writedProgressReached(Convert.ToInt32(p));
+                    this.writedProgressReached(p);
                 }
             }
             else
@@ -1226,14 +1226,14 @@ using System.Windows.Forms;
                 }
                 String sentence = (String) r_queue.Dequeue();
                 this.SendMessage(r_comport, sentence);
-                double p = (write_num - this.r_queue.Count) * 100 / write_num;
+                int p = (write_num - this.r_queue.Count) * 100 / write_num;
                 if (writeSended != null)
                 {
                     this.writeSended(sentence);
                 }
                 if (writedProgressReached != null)
                 {
-                    this.writedProgressReached(Convert.ToInt32(p));
+                    this.writedProgressReached(p);
                 }
             }
             else
@@ -1287,14 +1287,14 @@ using System.Windows.Forms;
             {
                 byte[] sentence = (byte[])b_queue.Dequeue();
                 this.SendBinary(r_comport, sentence);
-                double p = (write_num - this.b_queue.Count) * 100 / write_num;
+                int p = (write_num - this.b_queue.Count) * 100 / write_num;
                 if (writeBinarySended != null)
                 {
                     this.writeBinarySended("binary"); //Write Binary
                 }
                 if (writedProgressReached != null)
                 {
-                    this.writedProgressReached(Convert.ToInt32(p));
+                    this.writedProgressReached(p);
                 }
             }
             else

@@ -716,14 +716,14 @@ using System.Windows.Forms;
             return false;
         }
         //GarlaNex SNPバイナリメッセージ送信メソッド
-        public bool SendBinary(SerialPort comport, byte[] sentence)
+        public bool SendBinary(SerialPort comport, byte[] bin)
         {
             try
             {
                 if (comport.IsOpen == true)
                 {
-                    comport.Write(sentence, 0, sentence.Length);
-                    this.lastBinary = sentence;
+                    comport.Write(bin, 0, bin.Length);
+                    this.lastBinary = bin;
                     return true;
                 }
                 return false;
@@ -1285,8 +1285,8 @@ using System.Windows.Forms;
             }
             else if (b_queue.Count > 0)
             {
-                byte[] sentence = (byte[])b_queue.Dequeue();
-                this.SendBinary(r_comport, sentence);
+                byte[] bin = (byte[])b_queue.Dequeue();
+                this.SendBinary(r_comport, bin);
                 int p = (write_num - this.b_queue.Count) * 100 / write_num;
                 if (writeBinarySended != null)
                 {

@@ -28,12 +28,12 @@ class SBOX
             int k = sbox[i];
             if (k < 0)
             {
-                k += 256;
+                k += SIZE;
             }
             int k1 = klen[i];
             if (k1 < 0)
             {
-                k1 += 256;
+                k1 += SIZE;
             }
             j = (j + k + k1) % (SIZE);
             byte temp = sbox[i];
